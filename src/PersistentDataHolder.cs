@@ -1,0 +1,77 @@
+namespace PaperTrading.Engine
+{
+   using System;
+
+   [Serializable]
+   class PersistentDataHolder
+   {
+      public void Init(string dataID)
+      {
+         DataID = dataID;
+         if (System.IO.File.Exists(FileName))
+            LoadState();
+          else
+            InitDefault();      
+      }
+
+      public void SaveState()
+      {
+         if(! System.IO.Directory.Exists(DirectoryName))
+         {
+            System.IO.Directory.CreateDirectory(DirectoryName);
+            SimplesNET.FileHelper.GrantAccess(DirectoryName, true);
+         }
+         var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+         using (var stream = new System.IO.FileStream(FileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+            formatter.Serialize(stream, Data);
+         SimplesNET.FileHelper.GrantAccess(FileName, true);
+      }
+
+      private void LoadState()
+      {
+         var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+         using (var FSin = System.IO.File.OpenRead(FileName))
+         {
+            var data = (PersistentData)formatter.Deserialize(FSin);
+            if (data.Margin == null)
+            {
+               data.Margin = new MarginSettings();
+            }
+            Data = data;
+         }
+      }
+
+      public PersistentData Data {get; private set;}
+
+      public void InitDefault()
+      {
+         Data = new PersistentData
+                   {
+                      Accounts = new[] 
+                                   {
+                                      new Account
+                                      {
+                                         Balance = PaperTrading.Utils.DEFAULT_BALANCE_VALUE,
+                                         Currency = "USD",
+                                         CurrencyCode = ATPluginInterfaceInterop.MTPA_MCSymbolCurrency.MTPA_McSymbolCurrencyUSD,
+                                         Name = "SIM 001"
+                                      }
+                                   },
+                      Settings = new ExecutionSettings{ MinCommunicationDelay = 100, MaxCommunicationDelay = 1000 },
+                      Margin = new MarginSettings{ForexMargin = 0.01M, FuturesMargin = 0.1M, StockMargin = 0M}
+                   };
+      }
+
+      private string DirectoryName
+      {
+         get {return ProductPathInfo.ProductPathInfo.ApplicationData  + @"\PaperTrading";}
+      }
+
+      private string FileName
+      {
+         get { return DirectoryName + @"\" + DataID; }
+      }
+
+      private string DataID;
+   }
+}

@@ -1,0 +1,76 @@
+using System;
+using PaperTrading.Plugin;
+
+namespace PaperTrading.Engine
+{
+    [Serializable()]
+    internal class SymbolsProviderProxy : ISymbolsProviderProxy
+    {
+        private readonly ISymbolsProvider Provider;
+        /// <summary>
+        /// Holds only the most recently subscribed symbol. Handlers attached for earlier symbols
+        /// stay on their own symbol objects.
+        /// </summary>
+        private ISymbolObject Symbol;
+
+        public SymbolsProviderProxy(ISymbolsProvider _Provider)
+        {
+            Provider = _Provider;
+        }
+
+        #region ISymbolsProxy Members
+
+        /// <summary>
+        /// The symbol string is parsed into an instrument. The broker-facing name is then set on
+        /// the shared symbol object so that events report that name.
+        /// </summary>
+        public void Subscribe(string symbol)
+        {
+            var s = new Instrument(SymbolInfo.asStruct(symbol));
+            Symbol = Provider.Catch(s);
+            Symbol.SymbolName = symbol;
+            Symbol.OnTrade += symbolObject_OnTrade;
+            Symbol.OnAsk += symbolObject_OnAsk;
+            Symbol.OnBid += symbolObject_OnBid;
+        }
+
+        void symbolObject_OnTrade(string BrokerSymbolName, RTTick<double> tick)
+        {
+            // Volume is truncated to a whole number by the cast, so 2.9 becomes 2.
+            OnTrade(BrokerSymbolName, tick.Price, (long)tick.Volume);
+        }
+
+        void symbolObject_OnAsk(string BrokerSymbolName, RTTick<double> tick)
+        {
+            OnAsk(BrokerSymbolName, tick.Price, (long)tick.Volume);
+        }
+
+        void symbolObject_OnBid(string BrokerSymbolName, RTTick<double> tick)
+        {
+            OnBid(BrokerSymbolName, tick.Price, (long)tick.Volume);
+        }
+
+        /// <summary>
+        /// Releases one reference through the provider. The handlers attached in Subscribe are not
+        /// detached here.
+        /// </summary>
+        public void Unsubscribe(string symbol)
+        {
+            var s = new Instrument(SymbolInfo.asStruct(symbol));
+            Provider.Release(s);
+        }
+
+        public event RTTick OnTrade;
+
+        public event RTTick OnAsk;
+
+        public event RTTick OnBid;
+
+        public void UnsubscribeAll()
+        {
+            Provider.ReleaseAllInstruments();
+        }
+
+        #endregion ISymbolsProxy Members
+    }
+}
