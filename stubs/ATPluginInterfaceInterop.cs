@@ -1,0 +1,152 @@
+// Stand-in for the host platform's plug-in interface types: the order and symbol structures and
+// their enums, with the member names the engine and its tests use (a second name for the same
+// thing is an alias with the same value).
+using System;
+
+namespace ATPluginInterfaceInterop
+{
+    public enum MTPA_OrdrActn
+    {
+        MTPA_OrdrActnBuy = 1,
+        MTPA_OrdrActnSell = 2,
+
+        MTPA_OrdrActn_Buy = MTPA_OrdrActnBuy,
+        MTPA_OrdrActn_Sell = MTPA_OrdrActnSell,
+    }
+
+    public enum MTPA_OrdrCtgry
+    {
+        MTPA_MarketOrdr = 1,
+        MTPA_LimitOrdr = 2,
+        MTPA_StopOrdr = 3,
+        MTPA_StopLimitOrdr = 4,
+
+        MTPA_OrdrCtgry_Market = MTPA_MarketOrdr,
+        MTPAOC_Regular = MTPA_MarketOrdr,
+        MTPA_OrderCategoryRegular = MTPA_MarketOrdr,
+        MTPA_OrdrCtgry_Limit = MTPA_LimitOrdr,
+        MTPA_OrdrCtgry_Stop = MTPA_StopOrdr,
+        MTPA_OrdrCtgry_StopLimit = MTPA_StopLimitOrdr,
+    }
+
+    public enum MTPA_OrdrType
+    {
+        MTPAOT_Market = 1,
+
+        MTPA_OrdrTypeMarket = MTPAOT_Market,
+    }
+
+    public enum MTPA_OrdrTimeInForce
+    {
+        /// <summary>
+        /// The default value of a new order; PlaceOrder turns it into a day order.
+        /// </summary>
+        MTPA_UnknwonTIF = 0,
+        MTPA_Day = 1,
+    }
+
+    public enum MTPA_OrdrsStatus
+    {
+        /// <summary>
+        /// The default value: an order accepted and not filled is working (a market order that
+        /// finds no depth is reported with the status it was built with).
+        /// </summary>
+        MTPAOS_SUBMITTED = 0,
+        MTPA_FilledSts = 1,
+        MTPAOS_PRTLY_FILLED = 2,
+        MTPAOS_CANC_BROKER = 3,
+        MTPAOS_REJECTED = 4,
+
+        MTPA_OrdrStts_Working = MTPAOS_SUBMITTED,
+        MTPA_OrdrStts_Filled = MTPA_FilledSts,
+        MTPA_OrdrStts_PartFilled = MTPAOS_PRTLY_FILLED,
+        MTPA_OrdrStts_Canceled = MTPAOS_CANC_BROKER,
+        MTPA_RejectedSts = MTPAOS_REJECTED,
+    }
+
+    public enum MTPA_ErrorCodes
+    {
+        MTPAEC_OK = 0,
+        MTPAEC_BROKER_ORDER_REJECTED = 1,
+    }
+
+    /// <summary>
+    /// Which fields of an order a modification changes; several may be set at once.
+    /// </summary>
+    [Flags]
+    public enum MTPA_ModifiableOrderFields
+    {
+        MTPA_OrdrMF_Quantity = 1,
+        MTPA_OrdrMF_LimitPrice = 2,
+        MTPA_OrdrMF_StopPrice = 4,
+    }
+
+    /// <summary>
+    /// Each currency member is named MTPA_McSymbolCurrency followed by its three-letter code; the
+    /// currency converter reads its rates file by that code.
+    /// </summary>
+    public enum MTPA_MCSymbolCurrency
+    {
+        None = 0,
+        MTPA_McSymbolCurrencyUSD,
+        MTPA_McSymbolCurrencyEUR,
+        MTPA_McSymbolCurrencyGBP,
+        MTPA_McSymbolCurrencyJPY,
+        MTPA_McSymbolCurrencyCHF,
+        MTPA_McSymbolCurrencyRUB,
+    }
+
+    public enum MTPA_MCSymbolCategories
+    {
+        MTPA_McSymbolCategoryFuture = 1,
+        MTPA_McSymbolCategoryIdxFut,
+        MTPA_McSymbolCategoryCommIndx,
+        MTPA_McSymbolCategoryCommStk,
+        MTPA_McSymbolCategoryCommVal,
+        MTPA_McSymbolCategoryIndx,
+        MTPA_McSymbolCategoryMutualFund,
+        MTPA_McSymbolCategoryOption,
+        MTPA_McSymbolCategoryPrivateStock,
+        MTPA_McSymbolCategoryStock,
+        MTPA_McSymbolCategoryStockIndx,
+        /// <summary>
+        /// Currencies (forex pairs).
+        /// </summary>
+        MTPA_McSymbolCategoryVal,
+
+        MTPAMCSC_Stock = MTPA_McSymbolCategoryStock,
+        Forex = MTPA_McSymbolCategoryVal,
+    }
+
+    /// <summary>
+    /// An order as the host hands it over. Prices are plain numbers; which of them count depends
+    /// on Category.
+    /// </summary>
+    [Serializable]
+    public struct MTPA_SOrder3
+    {
+        public MTPA_OrdrActn Action;
+        public MTPA_OrdrCtgry Category;
+        public MTPA_OrdrType Type;
+        public int Quantity;
+        public MTPA_OrdrTimeInForce TIFType;
+        public double LimitPrice;
+        public double StopPrice;
+    }
+
+    /// <summary>
+    /// A symbol's description. PriceScale is the price step of one decimal unit (0.01 for two
+    /// decimals); the smallest price move is MinMove such units.
+    /// </summary>
+    [Serializable]
+    public struct MTPA_MCSymbolInfo2
+    {
+        public string SymbolName;
+        public string SymbolExchange;
+        public MTPA_MCSymbolCategories SymbolCategory;
+        public MTPA_MCSymbolCurrency SymbolCurrency;
+        public double PriceScale;
+        public double BigPointValue;
+        public int MinMove;
+    }
+}
