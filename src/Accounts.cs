@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PaperTrading.Plugin;
 using ATPluginInterfaceInterop;
-using PLTypes;
-using PaperTrading.TestData;
 using System.Security.Permissions;
 using System.Runtime.Serialization.Formatters;
 using System.Diagnostics.Contracts;

@@ -287,6 +287,32 @@ namespace PaperTrading.Engine
         }
         #endregion
 
+        #region ICollection: read-only over Items
+        public int Count { get { return ItemsCore.Length; } }
+
+        public bool IsReadOnly { get { return true; } }
+
+        public bool Contains(TEntity item)
+        {
+            return ItemsCore.Contains(item);
+        }
+
+        public void CopyTo(TEntity[] array, int arrayIndex)
+        {
+            ItemsCore.CopyTo(array, arrayIndex);
+        }
+
+        public void Add(TEntity item)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool Remove(TEntity item)
+        {
+            throw new NotSupportedException();
+        }
+        #endregion
+
         #region IEntityHost
         void IEntityHost<TEntity>.Changed(TEntity _item) { _changed(_item); }
         #endregion IEntityHost

@@ -51,7 +51,7 @@ namespace PaperTrading.Engine
                                    {
                                       new Account
                                       {
-                                         Balance = PaperTrading.Utils.DEFAULT_BALANCE_VALUE,
+                                         Balance = Utils.DEFAULT_BALANCE_VALUE,
                                          Currency = "USD",
                                          CurrencyCode = ATPluginInterfaceInterop.MTPA_MCSymbolCurrency.MTPA_McSymbolCurrencyUSD,
                                          Name = "SIM 001"

@@ -6,7 +6,6 @@ using System.Security.Permissions;
 using System.Runtime.Serialization.Formatters;
 using System.Diagnostics.Contracts;
 using IxteTo.ActiveObject;
-using PLTypes;
 using ProductPathInfo;
 using PaperTrading.DataLoaderProxy;
 
