@@ -475,9 +475,11 @@ namespace PaperTrading.Engine
                 // placed right away can fill without waiting for the next tick.
                 dom_initer(m_symbol.SymbolName, m_symbol.LastBid, _symbol_OnBid);
                 dom_initer(m_symbol.SymbolName, m_symbol.LastAsk, _symbol_OnAsk);
+                dom_initer(m_symbol.SymbolName, m_symbol.LastTrade, _symbol_OnTrade);
 
                 m_symbol.OnAsk += this._symbol_OnAsk;
                 m_symbol.OnBid += this._symbol_OnBid;
+                m_symbol.OnTrade += this._symbol_OnTrade;
             }
 
 
@@ -1144,7 +1146,7 @@ namespace PaperTrading.Engine
                 Price price = Utils.MakePrice(_order.Item.Symbol, _order.Item.Info.LimitPrice);
                 AccessLevel(price).AddOrder(_order, get_level_qty(price));
 
-                // m_last_trade is never assigned in the shown code, and OnTrade has an empty body.
+                // The last trade is matched again, so a trade printed before the order reaches it.
                 if (m_last_trade.HasValue)
                     OnTrade(m_last_trade.Value);
             }
@@ -1159,6 +1161,9 @@ namespace PaperTrading.Engine
 
             public void OnTrade(RTTick<double> _tick)
             {
+                m_last_trade = _tick;
+                int contracts = _tick.Volume;
+                ProcessOnTrade(_tick.Convert(m_symbol), ref contracts);
             }
 
             public void CompleteAllPartialFilledOrders()
