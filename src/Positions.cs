@@ -133,7 +133,7 @@ namespace PaperTrading.Engine
                 m_item.FreezeCapital = 0;
                 m_item.VestedCapital = 0;
             }
-            else
+            else if (m_host != null)
             {
 
                 RTTick<double>? potential_exit_price = PotentialExitPrice;
