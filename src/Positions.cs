@@ -482,6 +482,11 @@ namespace PaperTrading.Engine
 
             sealed class SymbolObjectTest : SymbolObjectBase
             {
+                /// <summary>
+                /// The registration counts as the reference the test releases at its end.
+                /// </summary>
+                int RefCount = 1;
+
                 public SymbolObjectTest()
                     : base(s_instr, new DataFeedProviderMock(s_datafeed_name), new MockBrokerHost(true))
                 {
@@ -489,16 +494,17 @@ namespace PaperTrading.Engine
 
                 public override void Catch()
                 {
+                    ++RefCount;
                 }
 
                 public override int AddRef()
                 {
-                    return 0;
+                    return ++RefCount;
                 }
 
                 public override int Release()
                 {
-                    return 0;
+                    return --RefCount;
                 }
 
                 public override void Dispose()
@@ -522,11 +528,24 @@ namespace PaperTrading.Engine
                     s_acc);
             }
 
-            public static Order MakeFilledOrder(MTPA_OrdrActn _action, int Contracts, int FilledContracts, double _fill_price)
+            public static Order MakeFilledOrder(MTPA_OrdrActn _action, int orderQty, int filledContracts, double lastFillPrice)
             {
-                var _o = MakeOrder(_action, MTPA_OrdrCtgry.MTPAOC_Regular, Contracts);
-                _o.SetFilled(FilledContracts , _fill_price, FilledContracts, _fill_price);
+                var _o = MakeOrder(_action, MTPA_OrdrCtgry.MTPAOC_Regular, orderQty);
+                _o.SetFilled(filledContracts , lastFillPrice, filledContracts, lastFillPrice);
                 return _o;
+            }
+
+            /// <summary>
+            /// A broker as the host gets one: connected, with the test account funded and no
+            /// communication delay.
+            /// </summary>
+            internal static Broker ConnectedBroker()
+            {
+                var broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name));
+                broker.Connect(s_datafeed_name);
+                broker.AccountInfo = AccountsInfoSerializer.Serialize(new[] { new AccountInfo { Name = s_acc, Currency = "USD", Balance = 1000000 } });
+                broker.ExecutionSettings = ExecutionSettingsSerializer.Serialize(new ExecutionSettings());
+                return broker;
             }
 
         }

@@ -4,12 +4,12 @@ namespace PaperTrading.Engine.Tests
    using NUnit.Framework;
 
    [TestFixture]
-   public class Broker
+   public class BrokerTests
    {
       [Test]
       public void Create()
       {
-         var broker = Factory.CreateForTests(new DataFeedProviderMock("some_feed"));
+         var broker = Factory.CreateForTests(new TestData.DataFeedProviderMock("some_feed"));
          ((IDisposable)broker).Dispose();
       }
    }

@@ -59,7 +59,7 @@ namespace PaperTrading.Engine.Tests
     public void MarketDepthTest()
     {
       // Each test builds its own broker over a mocked data feed, and disposal tears it down.
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -141,7 +141,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void ExecutionByOppositeTick()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -181,7 +181,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void PickUpDOMStateAsksNBids()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -223,7 +223,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void PickUpDOMStateTrade()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -249,7 +249,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void MarketOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -307,7 +307,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void StopMarketOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -356,7 +356,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void StopLimitOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -419,7 +419,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void ModifyStopLimitOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -437,9 +437,15 @@ namespace PaperTrading.Engine.Tests
         // change.
         _broker.ModifyOrder(_id1, new MTPA_SOrder3 { StopPrice = 7, LimitPrice = 11 },
           MTPA_ModifiableOrderFields.MTPA_OrdrMF_LimitPrice);
+        Assert.AreEqual(12, _order_status.Info.StopPrice);
+        Assert.AreEqual(11, _order_status.Info.LimitPrice);
+        // The ask of 12 triggers the stop; the new limit of 11 does not admit it, the old one of 13
+        // would.
+        _symbol.LastAsk = new RTTick<double>(12, 10);
+        Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Working, _order_status.Status);
         _symbol.LastAsk = new RTTick<double>(11, 10);
-        // After the modify, an ask of 11x10 must produce a partial fill.
-        Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_PartFilled, _order_status.Status);
+        Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Filled, _order_status.Status);
+        Assert.AreEqual(11, _order_status.AvgFillPrice);
 
         _broker.SymbolsProvider.Release(_symbol.Info);
       }
@@ -448,7 +454,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void ModiyLimitOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;
@@ -515,7 +521,7 @@ namespace PaperTrading.Engine.Tests
     [Test]
     public void ModifyMarketOrdersTest()
     {
-      using (var _broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+      using (var _broker = ConnectedBroker())
       {
         var _symbol = ((Symbols)_broker.SymbolsProvider).RegisterSymbol(s_instr, DefaultSymbol);
         Order _order_status = null;

@@ -65,16 +65,17 @@ namespace PaperTrading.Engine.Tests
       [Test]
       public void PositionsTest()
       {
-         using (var host = (IBrokerHost)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+         using (var host = (IBrokerHost)ConnectedBroker())
          {
             var positions = (IPositions) host.Positions;
             var orders = host.OrdersAcceptor;
+            var checker = new OrdersProcessor.PerSymbolOrderProcessor(host, s_instr, ((Broker)host).OrdersProcessor);
 
             Assert.IsTrue(! positions.Any());
 
             // Creating order, position must be unchanged
             var order = new OrderObject(1, s_instr, s_acc, 
-               new MTPA_SOrder3{Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket}, null);
+               new MTPA_SOrder3{Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket}, checker);
             order.Submitted();
             orders.OrderStateChanged(order);
             Assert.IsTrue(! positions.Any());
@@ -88,7 +89,6 @@ namespace PaperTrading.Engine.Tests
             int filled = 2;
             order.Filled(ref filled, 12.5);
             Assert.AreEqual(0, filled);
-            orders.OrderStateChanged(order);
             Assert.IsTrue(positions.Any());
             var pos = positions.First();
             Assert.AreEqual(s_instr, pos.Symbol);
@@ -100,7 +100,6 @@ namespace PaperTrading.Engine.Tests
             filled = 1;
             order.Filled(ref filled, 15.0);
             Assert.AreEqual(0, filled);
-            orders.OrderStateChanged(order);
             pos = positions.First();
             Assert.AreEqual(s_instr ,pos.Symbol);
             Assert.AreEqual(s_acc, pos.AccountName);
@@ -111,7 +110,6 @@ namespace PaperTrading.Engine.Tests
             filled = 10;
             order.Filled(ref filled, 15.0);
             Assert.AreEqual(8, filled);
-            orders.OrderStateChanged(order);
             pos = positions.First();
             Assert.AreEqual(s_instr ,pos.Symbol);
             Assert.AreEqual(s_acc, pos.AccountName);
@@ -119,8 +117,8 @@ namespace PaperTrading.Engine.Tests
             Assert.AreEqual((2 * 12.5 + 1 * 15.0 + 2*15.0)/5, pos.AvgPrice);
 
             // Start of position closing, plain situation
-            var order2 = new OrderObject(1, s_instr, s_acc, 
-               new MTPA_SOrder3{Action = MTPA_OrdrActn.MTPA_OrdrActnSell, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket}, null);
+            var order2 = new OrderObject(2, s_instr, s_acc, 
+               new MTPA_SOrder3{Action = MTPA_OrdrActn.MTPA_OrdrActnSell, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket}, checker);
             order2.Submitted();
             orders.OrderStateChanged(order2);
 
@@ -135,7 +133,6 @@ namespace PaperTrading.Engine.Tests
             filled = 5;
             order2.Filled(ref filled, 5.0);
             Assert.AreEqual(0, filled);
-            orders.OrderStateChanged(order);
             Assert.IsTrue(! positions.Any());
          }
       }
@@ -143,7 +140,7 @@ namespace PaperTrading.Engine.Tests
       [Test]
       public void OpenPLTest()
       {
-         using (var host = (IBrokerHost)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name)))
+         using (var host = (IBrokerHost)ConnectedBroker())
          {
             var positions = host.Positions;
             int events_count = 0;
@@ -155,15 +152,15 @@ namespace PaperTrading.Engine.Tests
             };
             
             var orders = host.OrdersAcceptor;
+            var checker = new OrdersProcessor.PerSymbolOrderProcessor(host, s_instr, ((Broker)host).OrdersProcessor);
 
             Assert.IsTrue(!positions.Any());
 
             // Creating order, position must be unchanged
             var order = new OrderObject(1, s_instr, s_acc,
-               new MTPA_SOrder3 {Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket }, null);
+               new MTPA_SOrder3 {Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket }, checker);
             int filled = 5/*FullFill*/;
             order.Filled(ref filled, 10);
-            orders.OrderStateChanged(order);
 
             Assert.IsTrue(positions.Any());
             Assert.AreEqual(1, events_count);
