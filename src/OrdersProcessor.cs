@@ -208,7 +208,7 @@ namespace PaperTrading.Engine
                     {
                         OrderObject new_order = new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor);
                         String user = m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName;
-                        PerSymbolOrderProcessor.RejectOrder(new_order, user + Resource.RejectInvalidSymbol1);
+                        PerSymbolOrderProcessor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + user + Resource.RejectInvalidSymbol2);
                         return;
                     }
 
