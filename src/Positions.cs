@@ -536,13 +536,13 @@ namespace PaperTrading.Engine
             }
 
             /// <summary>
-            /// A broker as the host gets one: connected, with the test account funded and no
-            /// communication delay.
+            /// A broker as the host gets one: connected (to the profile named), with the test
+            /// account funded and no communication delay.
             /// </summary>
-            internal static Broker ConnectedBroker()
+            internal static Broker ConnectedBroker(string profile = s_datafeed_name)
             {
                 var broker = (Broker)Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name));
-                broker.Connect(s_datafeed_name);
+                broker.Connect(profile);
                 broker.AccountInfo = AccountsInfoSerializer.Serialize(new[] { new AccountInfo { Name = s_acc, Currency = "USD", Balance = 1000000 } });
                 broker.ExecutionSettings = ExecutionSettingsSerializer.Serialize(new ExecutionSettings());
                 return broker;
