@@ -1,6 +1,5 @@
-// Stand-in for the host platform's plug-in interface types: the order and symbol structures and
-// their enums, with the member names the engine and its tests use (a second name for the same
-// thing is an alias with the same value).
+// Stand-in for the host platform's plug-in interface types (ATPluginInterfaceInterop); a second
+// name for the same thing is an alias with the same value.
 using System;
 
 namespace ATPluginInterfaceInterop
@@ -8,8 +7,7 @@ namespace ATPluginInterfaceInterop
     public enum MTPA_OrdrActn
     {
         MTPA_OrdrActnBuy = 1,
-        MTPA_OrdrActnSell = 2,
-
+        MTPA_OrdrActnSell,
         MTPA_OrdrActn_Buy = MTPA_OrdrActnBuy,
         MTPA_OrdrActn_Sell = MTPA_OrdrActnSell,
     }
@@ -17,10 +15,9 @@ namespace ATPluginInterfaceInterop
     public enum MTPA_OrdrCtgry
     {
         MTPA_MarketOrdr = 1,
-        MTPA_LimitOrdr = 2,
-        MTPA_StopOrdr = 3,
-        MTPA_StopLimitOrdr = 4,
-
+        MTPA_LimitOrdr,
+        MTPA_StopOrdr,
+        MTPA_StopLimitOrdr,
         MTPA_OrdrCtgry_Market = MTPA_MarketOrdr,
         MTPAOC_Regular = MTPA_MarketOrdr,
         MTPA_OrderCategoryRegular = MTPA_MarketOrdr,
@@ -32,31 +29,24 @@ namespace ATPluginInterfaceInterop
     public enum MTPA_OrdrType
     {
         MTPAOT_Market = 1,
-
         MTPA_OrdrTypeMarket = MTPAOT_Market,
     }
 
     public enum MTPA_OrdrTimeInForce
     {
-        /// <summary>
-        /// The default value of a new order; PlaceOrder turns it into a day order.
-        /// </summary>
+        /// The default; PlaceOrder turns it into a day order.
         MTPA_UnknwonTIF = 0,
-        MTPA_Day = 1,
+        MTPA_Day,
     }
 
     public enum MTPA_OrdrsStatus
     {
-        /// <summary>
-        /// The default value: an order accepted and not filled is working (a market order that
-        /// finds no depth is reported with the status it was built with).
-        /// </summary>
+        /// The default: some orders are never marked submitted and must still count as working.
         MTPAOS_SUBMITTED = 0,
-        MTPA_FilledSts = 1,
-        MTPAOS_PRTLY_FILLED = 2,
-        MTPAOS_CANC_BROKER = 3,
-        MTPAOS_REJECTED = 4,
-
+        MTPA_FilledSts,
+        MTPAOS_PRTLY_FILLED,
+        MTPAOS_CANC_BROKER,
+        MTPAOS_REJECTED,
         MTPA_OrdrStts_Working = MTPAOS_SUBMITTED,
         MTPA_OrdrStts_Filled = MTPA_FilledSts,
         MTPA_OrdrStts_PartFilled = MTPAOS_PRTLY_FILLED,
@@ -67,12 +57,9 @@ namespace ATPluginInterfaceInterop
     public enum MTPA_ErrorCodes
     {
         MTPAEC_OK = 0,
-        MTPAEC_BROKER_ORDER_REJECTED = 1,
+        MTPAEC_BROKER_ORDER_REJECTED,
     }
 
-    /// <summary>
-    /// Which fields of an order a modification changes; several may be set at once.
-    /// </summary>
     [Flags]
     public enum MTPA_ModifiableOrderFields
     {
@@ -81,10 +68,6 @@ namespace ATPluginInterfaceInterop
         MTPA_OrdrMF_StopPrice = 4,
     }
 
-    /// <summary>
-    /// Each currency member is named MTPA_McSymbolCurrency followed by its three-letter code; the
-    /// currency converter reads its rates file by that code.
-    /// </summary>
     public enum MTPA_MCSymbolCurrency
     {
         None = 0,
@@ -109,19 +92,12 @@ namespace ATPluginInterfaceInterop
         MTPA_McSymbolCategoryPrivateStock,
         MTPA_McSymbolCategoryStock,
         MTPA_McSymbolCategoryStockIndx,
-        /// <summary>
         /// Currencies (forex pairs).
-        /// </summary>
         MTPA_McSymbolCategoryVal,
-
         MTPAMCSC_Stock = MTPA_McSymbolCategoryStock,
         Forex = MTPA_McSymbolCategoryVal,
     }
 
-    /// <summary>
-    /// An order as the host hands it over. Prices are plain numbers; which of them count depends
-    /// on Category.
-    /// </summary>
     [Serializable]
     public struct MTPA_SOrder3
     {
@@ -134,10 +110,7 @@ namespace ATPluginInterfaceInterop
         public double StopPrice;
     }
 
-    /// <summary>
-    /// A symbol's description. PriceScale is the price step of one decimal unit (0.01 for two
-    /// decimals); the smallest price move is MinMove such units.
-    /// </summary>
+    /// PriceScale is the value of one price unit (0.01 for two decimals); a tick is MinMove units.
     [Serializable]
     public struct MTPA_MCSymbolInfo2
     {

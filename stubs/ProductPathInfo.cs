@@ -6,10 +6,8 @@ namespace ProductPathInfo
 {
     public static class ProductPathInfo
     {
-        /// <summary>
         /// The product's application-data folder: the environment variable PAPERTRADING_APPDATA
         /// when it is set, else the user's application-data folder.
-        /// </summary>
         public static string ApplicationData
         {
             get
@@ -21,9 +19,7 @@ namespace ProductPathInfo
             }
         }
 
-        /// <summary>
         /// The product's registry path under HKEY_CURRENT_USER.
-        /// </summary>
         public static string RegisterPath
         {
             get { return @"Software\PaperTrading"; }
