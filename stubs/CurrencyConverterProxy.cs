@@ -31,11 +31,13 @@ namespace CurrencyConverterProxy
             return amount * rate;
         }
 
-        /// Connects and reads the rates; the reverse of each pair is 1 / rate.
+        /// Connects and reads the rates (none where PAPERTRADING_RATES is not set); the reverse of
+        /// each pair is 1 / rate.
         public void Restart()
         {
             var rates = new Dictionary<Tuple<MTPA_MCSymbolCurrency, MTPA_MCSymbolCurrency>, double>();
-            foreach (string line in File.ReadAllLines(Environment.GetEnvironmentVariable("PAPERTRADING_RATES")))
+            string path = Environment.GetEnvironmentVariable("PAPERTRADING_RATES");
+            foreach (string line in path == null ? new string[0] : File.ReadAllLines(path))
             {
                 string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length == 0 || f[0].StartsWith("#"))

@@ -76,12 +76,12 @@ namespace PaperTrading.DataLoaderProxy
 
         public string[] GetDataFeeds()
         {
-            return ReadLines().Where(l => l.StartsWith("symbol;")).Select(l => l.Split(';')[1]).Distinct().ToArray();
+            return ReadLines(QuotesFile).Where(l => l.StartsWith("symbol;")).Select(l => l.Split(';')[1]).Distinct().ToArray();
         }
 
         public CSymbolSettings GetSymbolSettings(string feed, string symbol, ESymbolCategory category, string exchange)
         {
-            string line = ReadLines().LastOrDefault(l => l.StartsWith("symbol;" + feed + ";" + symbol + ";" + exchange + ";"));
+            string line = ReadLines(QuotesFile).LastOrDefault(l => l.StartsWith("symbol;" + feed + ";" + symbol + ";" + exchange + ";"));
             if (line == null)
                 return null;
             string[] f = line.Split(';');
@@ -111,10 +111,16 @@ namespace PaperTrading.DataLoaderProxy
             m_disposed = true;
         }
 
-        /// The symbol and quote lines of the file.
-        private static List<string> ReadLines()
+        private static string QuotesFile
         {
-            string path = Environment.GetEnvironmentVariable("PAPERTRADING_QUOTES");
+            get { return Environment.GetEnvironmentVariable("PAPERTRADING_QUOTES"); }
+        }
+
+        /// The symbol and quote lines of the file; none where PAPERTRADING_QUOTES is not set.
+        private static List<string> ReadLines(string path)
+        {
+            if (path == null)
+                return new List<string>();
             using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 return reader.ReadToEnd().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
         }
@@ -131,6 +137,8 @@ namespace PaperTrading.DataLoaderProxy
             private readonly CDataLoaderProxy m_owner;
             private readonly string m_key;
             private readonly Action<IDataLoaderResult> m_callback;
+            /// The file the subscription was made on.
+            private readonly string m_path = QuotesFile;
             public volatile bool m_stopped;
 
             public Subscription(CDataLoaderProxy owner, string key, Action<IDataLoaderResult> callback)
@@ -156,7 +164,7 @@ namespace PaperTrading.DataLoaderProxy
                 {
                     // The poll interval; the first one also lets the subscriber attach its handlers.
                     Thread.Sleep(100);
-                    List<string> lines = ReadLines();
+                    List<string> lines = ReadLines(m_path);
                     // The first read delivers only the latest quote already in the file.
                     if (seen < 0)
                         seen = Math.Max(lines.FindLastIndex(l => l.StartsWith(quote)), 0);
