@@ -1093,7 +1093,7 @@ namespace PaperTrading.Engine
                 foreach (OrderObject moo in m_orders.ToArray()) 
                 {
                     contracts = moo.Item.RemainQty;
-                    while (0 < contracts)
+                    while (0 < contracts && !moo.Item.IsFinalState)
                     {
                         if (!m_opposite_prices.FillOrder(ref contracts, out price))
                             return;

@@ -134,6 +134,13 @@ namespace PaperTrading.Engine.Tests
             Assert.AreEqual(7, broker.Positions.Single().MP);
             CollectionAssert.Contains(messages, Resource.RemainderOfOrderCancelled1 + id + Resource.RemainderOfOrderCancelled2);
             StringAssert.StartsWith(Resource.RejectReason1 + id + Resource.RejectReason2 + "\n" + Resource.RejectNoMargin1, messages.Last());
+
+            // The ended order takes nothing more: the next ask is left for the next order.
+            quotes.LastAsk = new RTTick<double>(1, 1);
+            int next = broker.PlaceOrder(s_instr, s_acc, Market(Buy, 1));
+            Assert.AreEqual(next, last.OrderID);
+            Assert.AreEqual(1, last.FilledContracts);
+            Assert.AreEqual(8, broker.Positions.Single().MP);
          }
       }
 
