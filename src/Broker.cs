@@ -177,6 +177,7 @@ namespace PaperTrading.Engine
             m_orders.Clear();
 
             m_symbols.Clear();
+            isRealConnection = false;
         }
 
         #region IBrokerHost Members

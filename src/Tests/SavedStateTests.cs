@@ -78,6 +78,8 @@ namespace PaperTrading.Engine.Tests
             broker.Disconnect();
             Assert.AreEqual(10, last.FilledContracts);
             Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Filled, last.Status);
+            // A flush after the disconnect keeps what the disconnect saved.
+            broker.Flush();
          }
          using (var broker = Reconnected("Disconnect"))
          {
