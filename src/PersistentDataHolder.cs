@@ -29,7 +29,7 @@ namespace PaperTrading.Engine
 
       private void LoadState()
       {
-         var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+         var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new StateBinder() };
          using (var FSin = System.IO.File.OpenRead(FileName))
          {
             var data = (PersistentData)formatter.Deserialize(FSin);
@@ -73,5 +73,24 @@ namespace PaperTrading.Engine
       }
 
       private string DataID;
+
+      /// <summary>
+      /// The file is read back only as the types the state is written with: the product's
+      /// entities and settings, the host's order and symbol structs, enums and List&lt;int&gt;. Any
+      /// other type in it stops the load, so a replaced file cannot build other objects.
+      /// </summary>
+      private sealed class StateBinder : System.Runtime.Serialization.SerializationBinder
+      {
+         public override Type BindToType(string assemblyName, string typeName)
+         {
+            Type type = Type.GetType(typeName + ", " + assemblyName, true);
+            Type element = type.IsArray ? type.GetElementType() : type;
+            if (element == typeof(PersistentData) || element == typeof(System.Collections.Generic.List<int>) || element.IsEnum
+                || element.Namespace == "ATPluginInterfaceInterop"
+                || (element.Namespace == "PaperTrading" && element.Assembly == typeof(PersistentData).Assembly))
+               return type;
+            throw new System.Runtime.Serialization.SerializationException("Unexpected type in the saved state: " + typeName);
+         }
+      }
    }
 }
