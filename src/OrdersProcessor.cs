@@ -1010,12 +1010,15 @@ namespace PaperTrading.Engine
                 lock (this)
                 {
                     string msg;
-                    foreach (KeyValuePair<int, OrderObject> p in m_active_orders)
+                    foreach (KeyValuePair<int, OrderObject> p in m_active_orders.ToArray())
                     {
                         // Only orders that no longer pass the margin check are affected. A partly
-                        // filled order is closed as filled, and an unfilled one is rejected.
+                        // filled order is closed as filled, and an unfilled one is rejected; either
+                        // way it leaves the book, so later ticks no longer fill it.
                         if (p.Value.Item.AccountName.Equals(acc_id) && p.Value.Item.IsBuy == buys && !CheckMarginForOrder(p.Value, out msg))
                         {
+                            m_active_orders.Remove(p.Key);
+                            select_host(p.Value).Remove(p.Value);
                             //перебрали
                             if (p.Value.Item.IsFilled)//переводим в состояние заполнено+очищено
                             {

@@ -182,6 +182,13 @@ namespace PaperTrading.Engine.Tests
             CollectionAssert.Contains(messages, Resource.NoMarginForAccount + "\"" + s_acc + "\"");
             CollectionAssert.Contains(messages, Resource.NoMarginForPostion + "10" + Resource.contracts + "AUD/USD" + Resource.onAccount + s_acc);
             CollectionAssert.Contains(messages, Resource.NoMarginForPostion + "10" + Resource.contracts + "NZD/USD" + Resource.onAccount + s_acc);
+
+            // The rejected entry order has left the book: once the bid frees margin again, the ask at
+            // its limit goes to a new order.
+            Quotes(broker, nzd).LastBid = new RTTick<double>(2, 100);
+            Quotes(broker, nzd).LastAsk = new RTTick<double>(1, 1);
+            broker.PlaceOrder(nzd, s_acc, Market(Buy, 1));
+            Assert.AreEqual(6, broker.Positions.Single().MP);
          }
       }
    }
