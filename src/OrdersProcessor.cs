@@ -227,9 +227,10 @@ namespace PaperTrading.Engine
                 m_DelayEmulator.MakeCommunicationDelay();
                 lock (this)
                 {
-                    // An unknown id throws KeyNotFoundException inside the async channel. Cancel
-                    // catches that case but modify does not.
-                    m_ProcessorByOrderID[id].ModifyOrder(id, order, fFields);
+                    // An unknown or already ended id changes nothing.
+                    PerSymbolOrderProcessor PerSymbolOrderProcessor;
+                    if (m_ProcessorByOrderID.TryGetValue(id, out PerSymbolOrderProcessor))
+                        PerSymbolOrderProcessor.ModifyOrder(id, order, fFields);
                 }
             }
             );

@@ -115,9 +115,15 @@ namespace PaperTrading.Engine.Tests
             int id = broker.PlaceOrder(s_instr, s_acc, order);
             int changes = 0;
             broker.Orders.Changed += items => ++changes;
+            // The channel traces what fails on it.
+            var traced = new StringWriter();
+            var listener = new TextWriterTraceListener(traced);
+            Trace.Listeners.Add(listener);
 
             broker.ModifyOrder(-id, new MTPA_SOrder3 { Quantity = 5 }, MTPA_ModifiableOrderFields.MTPA_OrdrMF_Quantity);
             broker.CancelOrder(-id);
+            Trace.Listeners.Remove(listener);
+            StringAssert.DoesNotContain("Exception", traced.ToString());
             Assert.AreEqual(0, changes);
             Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Working, broker.Orders.Single().Status);
             Assert.AreEqual(10, broker.Orders.Single().Info.Quantity);
