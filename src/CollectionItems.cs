@@ -117,9 +117,12 @@ namespace PaperTrading.Engine
         
         public void Clear()
         {
-            foreach( KeyValuePair<string,TEntityImpl> kvp in m_entities )
-                kvp.Value.Dispose();
-            m_entities.Clear();
+            lock (this)
+            {
+                foreach( KeyValuePair<string,TEntityImpl> kvp in m_entities )
+                    kvp.Value.Dispose();
+                m_entities.Clear();
+            }
         }
         public void Clear(String AccountName){ }
 
