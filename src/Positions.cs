@@ -346,9 +346,9 @@ namespace PaperTrading.Engine
 
         private readonly IBrokerHost m_host;
 
-        public event TOnTrade OnTrade;
+        public event TOnTrade OnTrade = delegate { };
 
-        public event TOnPosition OnPosition;
+        public event TOnPosition OnPosition = delegate { };
 
         public Positions(IBrokerHost mHost) : base(null)
         {

@@ -138,6 +138,20 @@ namespace PaperTrading.Engine.Tests
       }
 
       [Test]
+      public void FillWithNoPositionListenerIsNoError()
+      {
+         using (var host = (IBrokerHost)ConnectedBroker())
+         using (var positions = new Positions(host))
+         {
+            var checker = new OrdersProcessor.PerSymbolOrderProcessor(host, s_instr, ((Broker)host).OrdersProcessor);
+            var order = new OrderObject(1, s_instr, s_acc,
+               new MTPA_SOrder3 {Action = MTPA_OrdrActn.MTPA_OrdrActnBuy, Quantity = 5, Category = MTPA_OrdrCtgry.MTPA_OrderCategoryRegular, Type = MTPA_OrdrType.MTPA_OrdrTypeMarket }, checker);
+            int filled = 5;
+            Assert.DoesNotThrow(() => order.Filled(ref filled, 10));
+         }
+      }
+
+      [Test]
       public void OpenPLTest()
       {
          using (var host = (IBrokerHost)ConnectedBroker())
