@@ -51,12 +51,18 @@ namespace PaperTrading.Engine
         }
 
         /// <summary>
-        /// Releases one reference through the provider. The handlers attached in Subscribe are not
-        /// detached here.
+        /// Detaches one set of the handlers attached in Subscribe, so a symbol that orders or
+        /// positions still hold no longer reports to the host, then releases one reference through
+        /// the provider. Get's own reference is released with it.
         /// </summary>
         public void Unsubscribe(string symbol)
         {
             var s = new Instrument(SymbolInfo.asStruct(symbol));
+            ISymbolObject subscribed = Provider.Get(s);
+            subscribed.OnTrade -= symbolObject_OnTrade;
+            subscribed.OnAsk -= symbolObject_OnAsk;
+            subscribed.OnBid -= symbolObject_OnBid;
+            Provider.Release(s);
             Provider.Release(s);
         }
 

@@ -76,6 +76,8 @@ namespace PaperTrading.Engine.Tests
                "bid " + name + " 1.1 5", "ask " + name + " 1.2 6", "trade " + name + " 1.15 7",
                "bid " + name + " 1.3 1", "ask " + name + " 1.4 2", "trade " + name + " 1.35 3" }, ticks);
 
+            // The host's quotes end, though an order or a position still holds the symbol.
+            broker.SymbolsProvider.Catch(new Instrument(PaperTrading.Plugin.SymbolInfo.asStruct(name)));
             feed.Unsubscribe(name);
             File.AppendAllText(file, "quote;some_feed;EUR/USD;FOREX;1.5;1;1.6;2;1.55;3\n");
             Thread.Sleep(500);
