@@ -130,7 +130,8 @@ namespace PaperTrading.Engine
                
                if (needTraceRT)
                {
-                  Trace.TraceInformation("{0}\tASK={1}:{2}\tBID={3}:{4}\tTRD={5}:{6}", m_instrument.Info.SymbolName, LastAsk.Value.Price, LastAsk.Value.Volume, LastBid.Value.Price, LastBid.Value.Volume, LastTrade.Value.Price, LastTrade.Value.Volume);
+                  // A side not quoted yet is traced as 0:0.
+                  Trace.TraceInformation("{0}\tASK={1}:{2}\tBID={3}:{4}\tTRD={5}:{6}", m_instrument.Info.SymbolName, LastAsk.GetValueOrDefault().Price, LastAsk.GetValueOrDefault().Volume, LastBid.GetValueOrDefault().Price, LastBid.GetValueOrDefault().Volume, LastTrade.GetValueOrDefault().Price, LastTrade.GetValueOrDefault().Volume);
                }
             }
          }

@@ -8,6 +8,7 @@ namespace PaperTrading.Engine.Tests
    using System.Linq;
    using System.Threading;
    using ATPluginInterfaceInterop;
+   using Microsoft.Win32;
    using NUnit.Framework;
 
    [TestFixture]
@@ -85,6 +86,37 @@ namespace PaperTrading.Engine.Tests
                Assert.AreEqual(6, ticks.Count);
          }
          File.Delete(file);
+      }
+
+      [Test]
+      public void TracedQuotesMayLackASide()
+      {
+         const string variable = "PAPERTRADING_QUOTES";
+         string file = Path.GetTempFileName(), quotes = Environment.GetEnvironmentVariable(variable);
+         File.WriteAllText(file, "symbol;some_feed;EUR/USD;FOREX;0.0001;1000;1\nquote;some_feed;EUR/USD;FOREX;1.1;5;;;;\n");
+         string key = ProductPathInfo.ProductPathInfo.RegisterPath + @"\TraderServer\Systems\PaperTrader";
+         Registry.CurrentUser.CreateSubKey(key).SetValue("TraceRT", 1, RegistryValueKind.DWord);
+         int asks = 0;
+         try
+         {
+            using (var broker = ConnectedBroker())
+            {
+               broker.SymbolDataProvider.OnAsk += (symbol, price, volume) => ++asks;
+               Environment.SetEnvironmentVariable(variable, file);
+               try { broker.SymbolDataProvider.Subscribe("EUR/USD;FOREX;Val"); }
+               finally { Environment.SetEnvironmentVariable(variable, quotes); }
+
+               // The bid alone is traced, then the quotes go on.
+               Thread.Sleep(300);
+               File.AppendAllText(file, "quote;some_feed;EUR/USD;FOREX;1.1;5;1.2;6;;\n");
+               Assert.IsTrue(SpinWait.SpinUntil(() => asks > 0, 5000));
+            }
+         }
+         finally
+         {
+            Registry.CurrentUser.CreateSubKey(key).SetValue("TraceRT", 0, RegistryValueKind.DWord);
+            File.Delete(file);
+         }
       }
 
       [Test]
