@@ -340,7 +340,7 @@ namespace PaperTrading.Engine
                     int new_volume;
                     foreach (RTTick<Price> new_level in _new_levels) 
                     {
-                        if (m_levels.TryGetValue(new_level.Price, out new_volume))
+                        if (new_levels.TryGetValue(new_level.Price, out new_volume) || m_levels.TryGetValue(new_level.Price, out new_volume))
                         {
                             if (new_level.Volume > new_volume)// more contracts - its a ban to fill
                                 _inc.Add(new RTTick<Price>(new_level.Price, new_level.Volume - new_volume));
@@ -349,8 +349,8 @@ namespace PaperTrading.Engine
                         }
                         else _inc.Add(new_level);
                         // The indexer is used here, so a price that appears twice in one batch
-                        // keeps the later volume. Both entries are still compared against the old
-                        // book.
+                        // keeps the later volume. The later entry is compared against the earlier
+                        // one, so the change at that price is counted once.
                         new_levels[new_level.Price] = new_level.Volume;
                     }
 
@@ -406,8 +406,7 @@ namespace PaperTrading.Engine
 
                 /// <summary>
                 /// This lowers the resting volume at a price after our own limit orders consumed
-                /// it. A price not in the book is ignored. A level reduced to zero stays in the
-                /// book with zero volume.
+                /// it. A price not in the book is ignored. A level reduced to zero leaves the book.
                 /// </summary>
                 public void OnOrderFilled(Price price, int dec_contracts)
                 {
@@ -415,7 +414,10 @@ namespace PaperTrading.Engine
                     if (m_levels.TryGetValue(price, out int_vol))
                     {
                         Trace.Assert(int_vol >= dec_contracts);
-                        m_levels[price] = int_vol - dec_contracts;
+                        if (int_vol > dec_contracts)
+                            m_levels[price] = int_vol - dec_contracts;
+                        else
+                            m_levels.Remove(price);
                     }
 
                 }
