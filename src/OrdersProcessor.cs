@@ -157,6 +157,9 @@ namespace PaperTrading.Engine
                         PerSymbolOrderProcessor.PlaceOrder(accountId, _id, order);
                         m_ProcessorByOrderID[_id] = PerSymbolOrderProcessor;
                     }
+                    else
+                        PerSymbolOrderProcessor.RejectOrder(new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor),
+                            Resource.RejectInvalidSymbol1 + m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName + Resource.RejectInvalidSymbol2);
                 }
             });
             return _id;
