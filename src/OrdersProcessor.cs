@@ -757,7 +757,10 @@ namespace PaperTrading.Engine
                     }
                     catch (Exception)
                     {
+                        // A margin that cannot be converted cannot be compared: nothing fills.
                         OnCurrencyConverterNotAccepted();
+                        max_fill_contracts = 0;
+                        return false;
                     }
                     double freeCapital = rAccount.FreeMargin;
                     int max_margin_contracts = 0;
