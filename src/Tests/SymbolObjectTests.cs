@@ -38,21 +38,27 @@ namespace PaperTrading.Engine.Tests
             _s.OnBid += new TRealTime(_symbolObject_OnBid);
             _s.OnTrade += new TRealTime(_symbolObject_OnTrade);
 
-            // Waits about 10 seconds in total, 1000 × 10 ms, for live ticks to arrive. The test
-            // passes if any one of ask, bid or trade was seen.
-            for (int i = 0; i < 1000; i++)
+            try
             {
-                System.Threading.Thread.Sleep(10);
+                // Waits about 10 seconds in total, 1000 × 10 ms, for live ticks to arrive. The test
+                // passes if any one of ask, bid or trade was seen.
+                for (int i = 0; i < 1000; i++)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+                Assert.IsTrue(Ask.HasValue || Bid.HasValue || Trade.HasValue, "Проверить что в базе есть символ USD/RUB Forex LMAX");
             }
-            Assert.IsTrue(Ask.HasValue || Bid.HasValue || Trade.HasValue, "Проверить что в базе есть символ USD/RUB Forex LMAX");
+            finally
+            {
+                _s.OnAsk -= new TRealTime(_symbolObject_OnAsk);
+                _s.OnBid -= new TRealTime(_symbolObject_OnBid);
+                _s.OnTrade -= new TRealTime(_symbolObject_OnTrade);
 
-            _s.OnAsk -= new TRealTime(_symbolObject_OnAsk);
-            _s.OnBid -= new TRealTime(_symbolObject_OnBid);
-            _s.OnTrade -= new TRealTime(_symbolObject_OnTrade);
-
-            // Releases the reference taken by Catch before disposing the provider.
-            symbols.Release(testInstrument);
-            symbols.Dispose();
+                // Releases the reference taken by Catch before disposing the provider, whether
+                // or not ticks arrived.
+                symbols.Release(testInstrument);
+                symbols.Dispose();
+            }
         }
 
         void _symbolObject_OnAsk(string BrokerSymbolName, RTTick<double> tick)
