@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PaperTrading.Plugin;
 using ATPluginInterfaceInterop;
-using System.Security.Permissions;
-using System.Runtime.Serialization.Formatters;
-using System.Diagnostics.Contracts;
 
 namespace PaperTrading.Engine
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using IxteTo.ActiveObject;
-using PaperTrading;
 using ATPluginInterfaceInterop;
 
 namespace PaperTrading.Engine

@@ -1,11 +1,6 @@
 namespace PaperTrading.Engine
 {
-   using ATPluginInterfaceInterop;
    using PaperTrading;
-   using SimplesNET;
-   using System.Security.Cryptography.X509Certificates;
-   using IxteTo;
-   using IxteTo.ActiveObject;
 
    public static class Factory
    {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ATPluginInterfaceInterop;
 using System.Linq;
 using System.Diagnostics;
-using PaperTrading.Utils;
 
 namespace PaperTrading.Engine
 {

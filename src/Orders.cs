@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ATPluginInterfaceInterop;
-using PaperTrading.Utils;
 
 namespace PaperTrading.Engine
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 using System.Threading;
-using System.Collections;
 using System.Linq;
 using ATPluginInterfaceInterop;
 using PowerLanguage;
@@ -12,7 +10,6 @@ using PowerLanguage.PublicFunctions;
 
 using System.Diagnostics;
 
-using PaperTrading;
 using IxteTo.ActiveObject;
 
 namespace PaperTrading.Engine

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Diagnostics.Contracts;
-using System.Security.Permissions;
-using System.Runtime.Serialization.Formatters;
 
 namespace PaperTrading.Engine
 {

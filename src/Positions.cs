@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using PaperTrading.Engine.Tests;
 using ATPluginInterfaceInterop;
 
 namespace PaperTrading.Engine

@@ -5,7 +5,6 @@ namespace PaperTrading.Engine
    using Microsoft.Win32;
    using PaperTrading;
    using ProductPathInfo;
-   using IxteTo.ActiveObject;
 
    [Serializable]
 	abstract class SymbolObjectBase : ISymbolObject, IDisposable

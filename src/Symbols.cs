@@ -1,12 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ATPluginInterfaceInterop;
-using PaperTrading.Plugin;
-using System.Security.Permissions;
-using System.Runtime.Serialization.Formatters;
-using System.Diagnostics.Contracts;
-using IxteTo.ActiveObject;
-using ProductPathInfo;
 using PaperTrading.DataLoaderProxy;
 
 namespace PaperTrading.Engine

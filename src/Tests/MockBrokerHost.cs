@@ -1,6 +1,5 @@
 using System;
 using ATPluginInterfaceInterop;
-using PaperTrading.Plugin;
 using IxteTo.ActiveObject;
 
 namespace PaperTrading.Engine.Tests

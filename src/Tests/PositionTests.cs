@@ -2,7 +2,6 @@ namespace PaperTrading.Engine.Tests
 {
    using System.Linq;
    using ATPluginInterfaceInterop;
-   using PowerLanguage;
    using NUnit.Framework;
 
 

@@ -1,5 +1,4 @@
 using NUnit.Framework;
-using PaperTrading.Plugin;
 
 namespace PaperTrading.Engine.Tests
 {
