@@ -35,7 +35,7 @@ namespace PaperTrading.Engine
 
             // The channel is started before the collections are built, because positions post
             // their recalculation through it.
-            StartAsuncChanel();
+            StartAsyncChannel();
 
             m_symbols = new Symbols  (Provider, this);
             m_orders    = new Orders     (this);
@@ -65,7 +65,7 @@ namespace PaperTrading.Engine
 
             m_converter.Dispose();
 
-            StopAsycChanel();
+            StopAsyncChannel();
         }
 
         public void Connect(string dataID)
@@ -76,7 +76,7 @@ namespace PaperTrading.Engine
             Connect( dataID, false, true);
         }
 
-        private void StartAsuncChanel()
+        private void StartAsyncChannel()
         {
             if (Channel != null)
                 return;
@@ -111,12 +111,12 @@ namespace PaperTrading.Engine
                 
                 m_OrdersProcessor.Connect();
 
-                StartAsuncChanel();
+                StartAsyncChannel();
             }
             
         }
 
-        private void StopAsycChanel()
+        private void StopAsyncChannel()
         {
             if (Channel != null && Channel.IsActive)
             {
@@ -160,7 +160,7 @@ namespace PaperTrading.Engine
         {
             if (isRealConnection)
             {
-                StopAsycChanel();
+                StopAsyncChannel();
                 m_OrdersProcessor.Stop();
             }
             
@@ -228,8 +228,8 @@ namespace PaperTrading.Engine
             // no more positions need closing.
             double negative = -account.FreeMargin; // need position to relieve margin
 
-            string log_mgs = Resource.NoMarginForAccount + "\"" + account.ID + "\"";
-            OrdersAcceptor.OnOrderMessage(-1, log_mgs);
+            string log_msg = Resource.NoMarginForAccount + "\"" + account.ID + "\"";
+            OrdersAcceptor.OnOrderMessage(-1, log_msg);
 
             foreach (Position p in Positions)
             {
@@ -254,8 +254,8 @@ namespace PaperTrading.Engine
                     // comparing it with the shortfall in account currency.
                     double would_liberate = Converter.convert(p.SymbolCurrencyCode, account.CurrencyCode, p.FreezeCapital);
 
-                    log_mgs = Resource.NoMarginForPostion + "" + p.MP + Resource.contracts + p.Symbol.Info.SymbolName + Resource.onAccount + account.ID;
-                    OrdersAcceptor.OnOrderMessage(-1, log_mgs );
+                    log_msg = Resource.NoMarginForPostion + p.MP + Resource.contracts + p.Symbol.Info.SymbolName + Resource.onAccount + account.ID;
+                    OrdersAcceptor.OnOrderMessage(-1, log_msg );
 
 
                     // The shortfall is at least what the whole position frees, so the full closing
@@ -376,7 +376,7 @@ namespace PaperTrading.Engine
         public IOrderAcceptor OrdersAcceptor { get { return m_orders; } }
 
         /// <summary>
-        /// Null after StopAsycChanel; callers such as positions skip async work while it is null.
+        /// Null after StopAsyncChannel; callers such as positions skip async work while it is null.
         /// </summary>
         public ActiveObject Channel { get; private set; }
 

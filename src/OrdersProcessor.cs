@@ -43,10 +43,10 @@ namespace PaperTrading.Engine
                 return;
             disposed = true;
 
-            StopAsycChanel();
+            StopAsyncChannel();
         }
 
-        void StopAsycChanel() 
+        void StopAsyncChannel() 
         {
             //if changel really exist
             if (m_Channel != null && m_Channel.IsActive)
@@ -283,7 +283,7 @@ namespace PaperTrading.Engine
 
         public void Stop() 
         {
-            StopAsycChanel();
+            StopAsyncChannel();
         }
 
         public void Disconnect()
