@@ -45,9 +45,9 @@ namespace PaperTrading.Engine
 
         #region event handlers
 
-        void OnPosition(Position _items)
+        void OnPosition(Position _position)
         {
-            _accountChanges.Add(_items.AccountName, AccountPerformance(AccountByName(_items.AccountName)));
+            _accountChanges.Add(_position.AccountName, AccountPerformance(AccountByName(_position.AccountName)));
             sendInfo();
         }
 
@@ -189,8 +189,8 @@ namespace PaperTrading.Engine
         {
             lock (_accountChanges)
             {
-                foreach (var kv in _accountChanges.Values)
-                    _added_or_changed(new[] { kv });
+                foreach (var account in _accountChanges.Values)
+                    _added_or_changed(new[] { account });
                 _accountChanges.Clear();
             }
         }

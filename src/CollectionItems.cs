@@ -127,19 +127,19 @@ namespace PaperTrading.Engine
         public void Clear(String AccountName){ }
 
         [NonSerialized]
-        private TItemsChanged<TEntity> ai;
+        private TItemsChanged<TEntity> m_changed;
         public event TItemsChanged<TEntity> Changed
         {
             // Lock-free add: retries until no other thread has replaced the delegate between the
             // read and the swap.
             add { TItemsChanged<TEntity> _new, _old;
-                do { _old = ai;
+                do { _old = m_changed;
                     _new = _old + value;
-                } while (Interlocked.CompareExchange(ref ai, _new, _old) != _old); }
+                } while (Interlocked.CompareExchange(ref m_changed, _new, _old) != _old); }
             remove { TItemsChanged<TEntity> _new, _old;
-                do { _old = ai;
+                do { _old = m_changed;
                     _new = _old - value;
-                } while (Interlocked.CompareExchange(ref ai, _new, _old) != _old); }
+                } while (Interlocked.CompareExchange(ref m_changed, _new, _old) != _old); }
         }
 
         public TEntity Get(String id) {
@@ -173,7 +173,7 @@ namespace PaperTrading.Engine
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void _fire_changed_impl(TEntity[] _entities) {
-            _fire_impl(_entities, ai);
+            _fire_impl(_entities, m_changed);
         }
 
         internal void _fire_real_changed(TEntity[] _entities)

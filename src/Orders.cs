@@ -37,9 +37,9 @@ namespace PaperTrading.Engine
         /// </summary>
         public void Clear(String Account)
         {
-            String[] m_keys_to_remove = new String[m_entities.Count];
-            m_entities.Keys.CopyTo(m_keys_to_remove, 0);
-            foreach (String key_string in m_keys_to_remove)
+            String[] keys_to_remove = new String[m_entities.Count];
+            m_entities.Keys.CopyTo(keys_to_remove, 0);
+            foreach (String key_string in keys_to_remove)
             {
                 OrderObject tmp_item = m_entities[key_string];
                 if (tmp_item.Item.AccountName == Account)

@@ -207,8 +207,8 @@ namespace PaperTrading.Engine
                     if (!isSymbolCorrect(symbol))
                     {
                         OrderObject new_order = new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor);
-                        String user = m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName;
-                        PerSymbolOrderProcessor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + user + Resource.RejectInvalidSymbol2);
+                        String symbol_name = m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName;
+                        PerSymbolOrderProcessor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + symbol_name + Resource.RejectInvalidSymbol2);
                         return;
                     }
 
@@ -425,12 +425,12 @@ namespace PaperTrading.Engine
 
             #endregion
 
-            internal LimitOrders SellS
+            internal LimitOrders SellLimits
             {
                 get { return m_SellLimits; }
             }
 
-            internal LimitOrders BuyS
+            internal LimitOrders BuyLimits
             {
                 get { return m_BuyLimits; }
             }

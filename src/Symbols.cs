@@ -70,10 +70,10 @@ namespace PaperTrading.Engine
         /// Adds an already built symbol under the instrument ID. A second registration for the same
         /// ID throws from Dictionary.Add and leaves the existing entry in place.
         /// </summary>
-        internal SymbolObjectBase RegisterSymbol(Instrument _id, SymbolObjectBase _symbol)
+        internal SymbolObjectBase RegisterSymbol(Instrument _instrument, SymbolObjectBase _symbol)
         {
             lock (this)
-                m_items.Add(_id.ID, _symbol);
+                m_items.Add(_instrument.ID, _symbol);
 
             return _symbol;
         }
@@ -88,17 +88,17 @@ namespace PaperTrading.Engine
         /// Returns the shared symbol for the instrument and creates it on first use. It then calls
         /// the symbol's Catch, where Get calls AddRef instead.
         /// </summary>
-        public ISymbolObject Catch(Instrument _id)
+        public ISymbolObject Catch(Instrument _instrument)
         {
             SymbolObjectBase res;
             lock (this)
             {
                 // One entry per instrument ID is shared by every caller, so a repeated Catch
                 // reuses the existing symbol object and never creates a second one.
-                if (!m_items.TryGetValue(_id.ID, out res))
+                if (!m_items.TryGetValue(_instrument.ID, out res))
                 {
-                    res = new SymbolObject(m_data_loader, _id, m_datafeed, m_host);
-                    m_items.Add(_id.ID, res);
+                    res = new SymbolObject(m_data_loader, _instrument, m_datafeed, m_host);
+                    m_items.Add(_instrument.ID, res);
                 }
                 res.Catch();
             }
@@ -109,15 +109,15 @@ namespace PaperTrading.Engine
         /// Same lookup as Catch, but it takes a reference with AddRef. Each Get should be paired
         /// with a Release.
         /// </summary>
-        public ISymbolObject Get(Instrument _id)
+        public ISymbolObject Get(Instrument _instrument)
         {
             SymbolObjectBase res;
             lock (this)
             {
-                if (!m_items.TryGetValue(_id.ID, out res))
+                if (!m_items.TryGetValue(_instrument.ID, out res))
                 {
-                    res = new SymbolObject(m_data_loader, _id, m_datafeed, m_host);
-                    m_items.Add(_id.ID, res);
+                    res = new SymbolObject(m_data_loader, _instrument, m_datafeed, m_host);
+                    m_items.Add(_instrument.ID, res);
                 }
                 res.AddRef();
             }
@@ -128,15 +128,15 @@ namespace PaperTrading.Engine
         /// Drops one reference. At zero the symbol is disposed and removed, so the next Catch or
         /// Get builds a new one. An unknown ID does nothing.
         /// </summary>
-        public void Release(Instrument _id)
+        public void Release(Instrument _instrument)
         {
             SymbolObjectBase res;
             lock (this)
-                if (m_items.TryGetValue(_id.ID, out res))
+                if (m_items.TryGetValue(_instrument.ID, out res))
                     if (res.Release() == 0)
                     {
                         res.Dispose();
-                        m_items.Remove(_id.ID);
+                        m_items.Remove(_instrument.ID);
                     }
         }
 

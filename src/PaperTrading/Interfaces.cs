@@ -135,9 +135,9 @@ namespace PaperTrading.Engine
     internal interface ISymbolsProvider : IDisposable
     {
         string DataFeed { get; }
-        ISymbolObject Catch(Instrument _id);
-        ISymbolObject Get(Instrument _id);
-        void Release(Instrument _id);
+        ISymbolObject Catch(Instrument _instrument);
+        ISymbolObject Get(Instrument _instrument);
+        void Release(Instrument _instrument);
         void ReleaseAllInstruments();
     }
 

@@ -13,26 +13,26 @@ namespace PaperTrading.Engine.Tests
     public void DOMTest()
     {
       // The book is ordered with the asks comparer.
-      var _processor = new OrdersProcessor.PerSymbolOrderProcessor.DOM(OrdersProcessor.AsksComparer);
+      var _dom = new OrdersProcessor.PerSymbolOrderProcessor.DOM(OrdersProcessor.AsksComparer);
       List<RTTick<Price>> _added, _removed;
       var _rtdom = make_dom(new RTTick<double>(10, 1), new RTTick<double>(11, 2), new RTTick<double>(12, 1));
-      _processor.Update(_rtdom, out _added, out _removed);
+      _dom.Update(_rtdom, out _added, out _removed);
       Assert.IsNotNull(_added); 
       Assert.IsNotNull(_removed);
       Assert.AreEqual(3, _added.Count); 
       Assert.AreEqual(0, _removed.Count);
       // On the first update every level counts as added, and nothing is removed.
       Assert.AreEqual(_rtdom, _added);
-      Assert.AreEqual(_rtdom, _processor.ToList());
+      Assert.AreEqual(_rtdom, _dom.ToList());
 
       _rtdom = make_dom(new RTTick<double>(10, 2), new RTTick<double>(11, 1));
-      _processor.Update(_rtdom, out _added, out _removed);
+      _dom.Update(_rtdom, out _added, out _removed);
       // Update reports per-level volume changes, not whole levels. Level 10 grows from 1 to 2, so
       // 1 lot is added. Level 11 shrinks from 2 to 1, so 1 lot is removed. Level 12 drops out, so
       // its 1 lot is removed.
       Assert.AreEqual(1, _added.Count);
       Assert.AreEqual(2, _removed.Count);
-      Assert.AreEqual(2, _processor.Count);
+      Assert.AreEqual(2, _dom.Count);
 
       // The added entry carries the volume delta at price 10, which is 1, not the new level size
       // of 2.
@@ -41,7 +41,7 @@ namespace PaperTrading.Engine.Tests
       Assert.AreEqual(Utils.Convert(new RTTick<double>(12, 1), s_instr), _removed[1]);
 
       // After the deltas are applied, the stored book must equal the latest snapshot exactly.
-      Assert.AreEqual(_rtdom, _processor.ToList());
+      Assert.AreEqual(_rtdom, _dom.ToList());
     }
 
     /// <summary>
@@ -75,8 +75,8 @@ namespace PaperTrading.Engine.Tests
         // These are the per-symbol book views the processor keeps for each side.
         var _st = _broker.OrdersProcessor.Processor(_symbol.Info);
         
-        var _bids = _st.BuyS.Dom;
-        var _asks = _st.SellS.Dom;
+        var _bids = _st.BuyLimits.Dom;
+        var _asks = _st.SellLimits.Dom;
         // A trade alone adds no depth, so both sides stay empty until quotes arrive.
         Assert.AreEqual(0, _bids.Count);
         Assert.AreEqual(0, _asks.Count);
