@@ -26,8 +26,7 @@ namespace PaperTrading.Engine
 
       private int Generator(int Min, int Max)
       {
-         var rprov = new Random();
-         return rprov.Next(Min, Max);
+         return new Random().Next(Min, Max);
       }
 
       private readonly IBrokerHost Host;

@@ -57,8 +57,7 @@ namespace PaperTrading.Engine
         {
             // The fill list is copied so fills added to the clone never show up in this object;
             // the margin checker is shared.
-            var def = new OrderObject((Order)m_item.Clone(), new List<KeyValuePair<int,double>>(m_fills), m_margin);
-            return def;
+            return new OrderObject((Order)m_item.Clone(), new List<KeyValuePair<int,double>>(m_fills), m_margin);
         }
         #endregion
 

@@ -74,9 +74,7 @@ namespace PaperTrading.Engine
             {
                 OnOrderFilled(filled_order);
 
-                string s1 = Plugin.SymbolInfo.asString(filled_order.Symbol.Info);
-
-                Trace.TraceInformation("PositionObject form Filled order Sym={0} Acc={1} OrderId={2} Order={3} Status={4} Filled={5} Avg={6} Last={7} ID={8}", s1, filled_order.AccountName, filled_order.OrderID, filled_order.Info.Type+""+ filled_order.Info.Action + " " + filled_order.Info.Category,
+                Trace.TraceInformation("PositionObject form Filled order Sym={0} Acc={1} OrderId={2} Order={3} Status={4} Filled={5} Avg={6} Last={7} ID={8}", Plugin.SymbolInfo.asString(filled_order.Symbol.Info), filled_order.AccountName, filled_order.OrderID, filled_order.Info.Type+""+ filled_order.Info.Action + " " + filled_order.Info.Category,
                     filled_order.Status, filled_order.FilledContracts, filled_order.AvgFillPrice, filled_order.LastFillPrice, filled_order.ID);
             }
         }

@@ -60,7 +60,7 @@ namespace PaperTrading.Engine
                            if (ProjectKey.GetValue("TraceRT") == null)
                               ProjectKey.SetValue("TraceRT", 0u, RegistryValueKind.DWord);
                            int v = (int)ProjectKey.GetValue("TraceRT");
-                           _traceRT = (v != 0) ? true : false;
+                           _traceRT = v != 0;
                         }
                      }
                   }

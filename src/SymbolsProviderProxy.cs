@@ -36,18 +36,17 @@ namespace PaperTrading.Engine
 
         void symbolObject_OnTrade(string BrokerSymbolName, RTTick<double> tick)
         {
-            // Volume is truncated to a whole number by the cast, so 2.9 becomes 2.
-            OnTrade(BrokerSymbolName, tick.Price, (long)tick.Volume);
+            OnTrade(BrokerSymbolName, tick.Price, tick.Volume);
         }
 
         void symbolObject_OnAsk(string BrokerSymbolName, RTTick<double> tick)
         {
-            OnAsk(BrokerSymbolName, tick.Price, (long)tick.Volume);
+            OnAsk(BrokerSymbolName, tick.Price, tick.Volume);
         }
 
         void symbolObject_OnBid(string BrokerSymbolName, RTTick<double> tick)
         {
-            OnBid(BrokerSymbolName, tick.Price, (long)tick.Volume);
+            OnBid(BrokerSymbolName, tick.Price, tick.Volume);
         }
 
         /// <summary>
