@@ -1122,7 +1122,7 @@ namespace PaperTrading.Engine
         }
         #endregion
 
-        #region LEVEL_9 LIMITS
+        #region LIMITS
         internal sealed class LimitOrders : IOrderHost
         {
             readonly SortedDictionary<Price, Level> m_dom;
