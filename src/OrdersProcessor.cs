@@ -1449,8 +1449,6 @@ namespace PaperTrading.Engine
                         if (_contracts <= 0)
                             return;
 
-                        // The lookup goes by the price key only, so a stop order that shares its
-                        // price with other orders stays in the list until all of them are removed.
                         node = next;
                     }
                 }
