@@ -65,11 +65,11 @@ namespace PaperTrading.Engine
             Provider.Release(s);
         }
 
-        public event RTTick OnTrade;
+        public event RTTick OnTrade = delegate { };
 
-        public event RTTick OnAsk;
+        public event RTTick OnAsk = delegate { };
 
-        public event RTTick OnBid;
+        public event RTTick OnBid = delegate { };
 
         public void UnsubscribeAll()
         {

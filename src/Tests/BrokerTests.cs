@@ -89,6 +89,21 @@ namespace PaperTrading.Engine.Tests
       }
 
       [Test]
+      public void QuotesReachOrdersThoughTheHostListensToNoSide()
+      {
+         using (var broker = ConnectedBroker())
+         {
+            var quotes = AccountTests.Quotes(broker, s_instr);
+            broker.SymbolDataProvider.Subscribe(PaperTrading.Plugin.SymbolInfo.asString(s_instr.Info));
+            var order = MakeOrder(MTPA_OrdrActn.MTPA_OrdrActn_Buy, MTPA_OrdrCtgry.MTPA_OrdrCtgry_Limit, 10).Info;
+            order.LimitPrice = 9;
+            broker.PlaceOrder(s_instr, s_acc, order);
+            quotes.LastAsk = new RTTick<double>(9, 10);
+            Assert.AreEqual(10, broker.Positions.Single().MP);
+         }
+      }
+
+      [Test]
       public void TracedQuotesMayLackASide()
       {
          const string variable = "PAPERTRADING_QUOTES";
