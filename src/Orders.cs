@@ -75,7 +75,7 @@ namespace PaperTrading.Engine
             m_OnOrderMessage(-1, "Broker profile disconnected as currency conversion server cannot be accessed.", MTPA_ErrorCodes.MTPAEC_BROKER_ORDER_REJECTED);
         }
 
-        private TOnOrderMessage m_OnOrderMessage;
+        private TOnOrderMessage m_OnOrderMessage = delegate { };
         public event TOnOrderMessage OnMessage {
             add { TOnOrderMessage _new, _old;
                 do { _old = m_OnOrderMessage;

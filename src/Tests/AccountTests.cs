@@ -145,6 +145,20 @@ namespace PaperTrading.Engine.Tests
       }
 
       [Test]
+      public void FillCappedByMarginNeedsNoMessageListener()
+      {
+         using (var broker = ConnectedBroker())
+         {
+            broker.AccountInfo = AccountsInfoSerializer.Serialize(new[] { new AccountInfo { Name = s_acc, Currency = "USD", Balance = 100 } });
+            var quotes = Quotes(broker, s_instr);
+            quotes.LastAsk = new RTTick<double>(10, 5);
+            broker.PlaceOrder(s_instr, s_acc, Market(Buy, 10));
+            quotes.LastAsk = new RTTick<double>(20, 5);
+            Assert.AreEqual(7, broker.Positions.Single().MP);
+         }
+      }
+
+      [Test]
       public void StopOutCutsMarginedPositionsUntilShortfallIsCovered()
       {
          var aud = MakeInstrument("AUD/USD", MTPA_MCSymbolCategories.Forex, MTPA_MCSymbolCurrency.None, 100);
