@@ -27,7 +27,7 @@ namespace PaperTrading.Engine
             /// <summary>
             /// Default context runs work synchronously on the calling thread.
             /// </summary>
-            void IProcessingCtx.Async(Action _lamda) { _lamda(); }
+            void IProcessingCtx.Async(Action _lambda) { _lambda(); }
         }
 
         private sealed class SimpleFireStrategy : IFireStrategy {

@@ -65,9 +65,9 @@ namespace PaperTrading.Engine
         {
             Instrument symbol = supplementSymbolInfo(position.Symbol);
 
-            PerSymbolOrderProcessor PerSymbolOrderProcessor;
-            if (m_ProcessorBySymbol.TryGetValue(symbol.ID, out PerSymbolOrderProcessor))
-                PerSymbolOrderProcessor.RejectEntries(account.ID, position.IsLong);
+            PerSymbolOrderProcessor processor;
+            if (m_ProcessorBySymbol.TryGetValue(symbol.ID, out processor))
+                processor.RejectEntries(account.ID, position.IsLong);
         }
 
         public void PlaceOrderSync(
@@ -89,26 +89,26 @@ namespace PaperTrading.Engine
 
 			symbol = supplementSymbolInfo(symbol);
 			
-			PerSymbolOrderProcessor PerSymbolOrderProcessor;
+			PerSymbolOrderProcessor processor;
 
 
 				// This path runs on the calling thread with no emulated delay, unlike PlaceOrder.
 				lock (this)
 				{
-					if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out PerSymbolOrderProcessor)) 
+					if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out processor)) 
 					{
-						PerSymbolOrderProcessor = new PerSymbolOrderProcessor(m_host, symbol, this);
-						m_ProcessorBySymbol.Add(symbol.ID, PerSymbolOrderProcessor);
+						processor = new PerSymbolOrderProcessor(m_host, symbol, this);
+						m_ProcessorBySymbol.Add(symbol.ID, processor);
 					}
 
 					if (!isSymbolCorrect(symbol))
 					{
-						OrderObject new_order = new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor);
-						PerSymbolOrderProcessor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + symbol + Resource.RejectInvalidSymbol2);
+						OrderObject new_order = new OrderObject(_id, symbol, accountId, order, processor);
+						processor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + symbol + Resource.RejectInvalidSymbol2);
 						return;
 					}
-					PerSymbolOrderProcessor.PlaceOrder(accountId, _id, order );
-					m_ProcessorByOrderID[_id] = PerSymbolOrderProcessor;
+					processor.PlaceOrder(accountId, _id, order );
+					m_ProcessorByOrderID[_id] = processor;
 				}
 		}
         private static int s_id = 0;
@@ -139,23 +139,23 @@ namespace PaperTrading.Engine
             m_Channel.DoAsync(
             delegate
             {
-                PerSymbolOrderProcessor PerSymbolOrderProcessor;
+                PerSymbolOrderProcessor processor;
 
                 lock (this)
                 {
-                    if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out PerSymbolOrderProcessor))
+                    if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out processor))
                     {
-                        PerSymbolOrderProcessor = new PerSymbolOrderProcessor(m_host, symbol, this);
-                        m_ProcessorBySymbol.Add(symbol.ID, PerSymbolOrderProcessor);
+                        processor = new PerSymbolOrderProcessor(m_host, symbol, this);
+                        m_ProcessorBySymbol.Add(symbol.ID, processor);
                     }
 
                     if (isSymbolCorrect(symbol))
                     {
-                        PerSymbolOrderProcessor.PlaceOrder(accountId, _id, order);
-                        m_ProcessorByOrderID[_id] = PerSymbolOrderProcessor;
+                        processor.PlaceOrder(accountId, _id, order);
+                        m_ProcessorByOrderID[_id] = processor;
                     }
                     else
-                        PerSymbolOrderProcessor.RejectOrder(new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor),
+                        processor.RejectOrder(new OrderObject(_id, symbol, accountId, order, processor),
                             Resource.RejectInvalidSymbol1 + m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName + Resource.RejectInvalidSymbol2);
                 }
             });
@@ -190,7 +190,7 @@ namespace PaperTrading.Engine
             m_Channel.DoAsync(
             delegate
             {
-                PerSymbolOrderProcessor PerSymbolOrderProcessor;
+                PerSymbolOrderProcessor processor;
 
                 lock (this)
                 {
@@ -198,22 +198,22 @@ namespace PaperTrading.Engine
                     if (!bNative)
                         m_DelayEmulator.MakeCommunicationDelay();
 
-                    if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out PerSymbolOrderProcessor))
+                    if (!m_ProcessorBySymbol.TryGetValue(symbol.ID, out processor))
                     {
-                        PerSymbolOrderProcessor = new PerSymbolOrderProcessor(m_host, symbol, this);
-                        m_ProcessorBySymbol.Add(symbol.ID, PerSymbolOrderProcessor);
+                        processor = new PerSymbolOrderProcessor(m_host, symbol, this);
+                        m_ProcessorBySymbol.Add(symbol.ID, processor);
                     }
 
                     if (!isSymbolCorrect(symbol))
                     {
-                        OrderObject new_order = new OrderObject(_id, symbol, accountId, order, PerSymbolOrderProcessor);
+                        OrderObject new_order = new OrderObject(_id, symbol, accountId, order, processor);
                         String symbol_name = m_host.SymbolsProvider.DataFeed + ":" + symbol.Info.SymbolName;
-                        PerSymbolOrderProcessor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + symbol_name + Resource.RejectInvalidSymbol2);
+                        processor.RejectOrder(new_order, Resource.RejectInvalidSymbol1 + symbol_name + Resource.RejectInvalidSymbol2);
                         return;
                     }
 
-                    PerSymbolOrderProcessor.PlaceOrder(accountId, _id, order);
-                    m_ProcessorByOrderID[_id] = PerSymbolOrderProcessor;
+                    processor.PlaceOrder(accountId, _id, order);
+                    m_ProcessorByOrderID[_id] = processor;
                 }
             });
             return _id;
@@ -228,9 +228,9 @@ namespace PaperTrading.Engine
                 lock (this)
                 {
                     // An unknown or already ended id changes nothing.
-                    PerSymbolOrderProcessor PerSymbolOrderProcessor;
-                    if (m_ProcessorByOrderID.TryGetValue(id, out PerSymbolOrderProcessor))
-                        PerSymbolOrderProcessor.ModifyOrder(id, order, fFields);
+                    PerSymbolOrderProcessor processor;
+                    if (m_ProcessorByOrderID.TryGetValue(id, out processor))
+                        processor.ModifyOrder(id, order, fFields);
                 }
             }
             );
@@ -1180,7 +1180,7 @@ namespace PaperTrading.Engine
                 List<Price> to_delete = new List<Price>();
                 foreach (KeyValuePair<Price, Level> p in m_dom)
                 {
-                    p.Value.CompleteParialFilled();
+                    p.Value.CompletePartialFilled();
                     if (p.Value.Empty)
                     {
                        to_delete.Add(p.Key);
@@ -1398,13 +1398,13 @@ namespace PaperTrading.Engine
                 }
 
 
-                public void AddOrder(OrderObject order, int EPIQ)
+                public void AddOrder(OrderObject order, int market_level_qty)
                 {
                     // The queue position is emulated: volume already resting at this price on the
                     // market, beyond what this level already tracks, becomes a StubOrder ahead of
                     // the real order. For example, market size 50 with 20 tracked puts a
                     // 30-contract stub in front.
-                    int excess_before = EPIQ - MyLevelQty;
+                    int excess_before = market_level_qty - MyLevelQty;
                     if (excess_before > 0)
                         m_orders.AddLast(new StubOrder(excess_before));
 
@@ -1496,7 +1496,7 @@ namespace PaperTrading.Engine
                             node = node.Next;
                 }
 
-                public void CompleteParialFilled()
+                public void CompletePartialFilled()
                 {
                     for (LinkedListNode<IOrderFiller> node = m_orders.First; node != null; )
                     {
