@@ -179,7 +179,7 @@ namespace PaperTrading.Engine
             isRealConnection = false;
         }
 
-        #region IBrokerHost Members
+        #region IBroker Members
 
         public IAccounts Accounts { get { return m_accounts; } }
 
@@ -369,7 +369,7 @@ namespace PaperTrading.Engine
             }
         }
         #endregion
-        #region IBroker Members
+        #region IBrokerHost Members
 
         public ISymbolsProvider SymbolsProvider { get { return m_symbols; } }
 
@@ -379,11 +379,6 @@ namespace PaperTrading.Engine
         /// Null after StopAsyncChannel; callers such as positions skip async work while it is null.
         /// </summary>
         public ActiveObject Channel { get; private set; }
-
-        #endregion
-
-        #region IBroker Members
-
 
         public IPersistentData PersistentData
         {

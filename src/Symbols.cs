@@ -82,8 +82,6 @@ namespace PaperTrading.Engine
 
         #region ISymbolsProvider Members
 
-        #region ISymbolsProvider Members
-
         /// <summary>
         /// Returns the shared symbol for the instrument and creates it on first use. It then calls
         /// the symbol's Catch, where Get calls AddRef instead.
@@ -145,8 +143,6 @@ namespace PaperTrading.Engine
             lock (this)
                 Clear();
         }
-
-        #endregion ISymbolsProvider Members
 
         #endregion ISymbolsProvider Members
     }
