@@ -17,7 +17,7 @@ namespace PaperTrading.Engine.Tests
       [Test]
       public void Create()
       {
-         var broker = Factory.CreateForTests(new TestData.DataFeedProviderMock(s_datafeed_name));
+         var broker = Factory.CreateForTests(new DataFeedProviderMock(s_datafeed_name));
          ((IDisposable)broker).Dispose();
       }
 

@@ -73,10 +73,10 @@ namespace PaperTrading.Engine.Tests
         Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Working, _order_status.Status);
 
         // These are the per-symbol book views the processor keeps for each side.
-        var _st = _broker.OrdersProcessor.Processor(_symbol.Info);
+        var _processor = _broker.OrdersProcessor.Processor(_symbol.Info);
         
-        var _bids = _st.BuyLimits.Dom;
-        var _asks = _st.SellLimits.Dom;
+        var _bids = _processor.BuyLimits.Dom;
+        var _asks = _processor.SellLimits.Dom;
         // A trade alone adds no depth, so both sides stay empty until quotes arrive.
         Assert.AreEqual(0, _bids.Count);
         Assert.AreEqual(0, _asks.Count);
@@ -274,8 +274,6 @@ namespace PaperTrading.Engine.Tests
         // 11.5.
         Assert.AreEqual(11.5, _order_status.AvgFillPrice);
 
-        var _filled_status = _order_status;
-
         var _order2 = MakeOrder(MTPA_OrdrActn.MTPA_OrdrActn_Buy, MTPA_OrdrCtgry.MTPA_OrdrCtgry_Market, 5).Info;
         int _id2 = _broker.PlaceOrder(s_instr, s_acc, _order2);
         
@@ -451,7 +449,7 @@ namespace PaperTrading.Engine.Tests
     }
 
     [Test]
-    public void ModiyLimitOrdersTest()
+    public void ModifyLimitOrdersTest()
     {
       using (var _broker = ConnectedBroker())
       {
@@ -541,8 +539,6 @@ namespace PaperTrading.Engine.Tests
         Assert.AreEqual(MTPA_OrdrsStatus.MTPA_OrdrStts_Filled, _order_status.Status);
         Assert.AreEqual(4, _order_status.FilledContracts);
         Assert.AreEqual(11.5, _order_status.AvgFillPrice);
-
-        var _filled_status = _order_status;
 
         var _order2 = MakeOrder(MTPA_OrdrActn.MTPA_OrdrActn_Buy, MTPA_OrdrCtgry.MTPA_OrdrCtgry_Market, 5).Info;
         int _id2 = _broker.PlaceOrder(s_instr, s_acc, _order2);

@@ -66,7 +66,7 @@ namespace PaperTrading.Engine.Tests
       {
          using (var host = (IBrokerHost)ConnectedBroker())
          {
-            var positions = (IPositions) host.Positions;
+            var positions = host.Positions;
             var orders = host.OrdersAcceptor;
             var checker = new OrdersProcessor.PerSymbolOrderProcessor(host, s_instr, ((Broker)host).OrdersProcessor);
 
@@ -188,12 +188,12 @@ namespace PaperTrading.Engine.Tests
             symbol.LastTrade = new RTTick<double>(5.0, 100);
             Assert.AreEqual(2, events_count);
             pos = positions.First();
-            var bpv = s_instr.Info.BigPointValue * 5 * -5;
-            Assert.AreEqual(bpv, pos.OpenPL);
+            var expected_open_pl = s_instr.Info.BigPointValue * 5 * -5;
+            Assert.AreEqual(expected_open_pl, pos.OpenPL);
             symbol.LastBid = new RTTick<double>(3, 100);
             Assert.AreEqual(3, events_count);
-            bpv = s_instr.Info.BigPointValue * 5 * -7;
-            Assert.AreEqual(bpv, pos.OpenPL);
+            expected_open_pl = s_instr.Info.BigPointValue * 5 * -7;
+            Assert.AreEqual(expected_open_pl, pos.OpenPL);
 
             host.SymbolsProvider.Release(symbol.Info);
          }
